@@ -184,6 +184,8 @@ namespace TELTATIX.Redmine
         {
             UserName = userName;
             Password = password;
+            // A key left by an earlier Connect would be sent instead of the password under test.
+            ApiKey = null;
             Url = url;
 
             /// Proxy setting in WebRequest
