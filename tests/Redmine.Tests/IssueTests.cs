@@ -85,11 +85,16 @@ namespace TELTATIX.Redmine.Tests
 		[Fact]
 		public void Dates_AreNormalizedAndANonDateFails()
 		{
+			// The server takes only yyyy-MM-dd.
+			Server.Connect();
 			Issue issue = new Issue();
+			issue.Subject = "Dates";
 			issue.StartDate = "2010/7/3";
 			issue.DueDate = "2010/7/4";
-			Assert.Equal(new DateTime(2010, 7, 3).ToShortDateString(), issue.StartDate);
-			Assert.Equal(new DateTime(2010, 7, 4).ToShortDateString(), issue.DueDate);
+			issue.Create();
+			Issue read = new Issue(issue.ID);
+			Assert.Equal(new DateTime(2010, 7, 3).ToShortDateString(), read.StartDate);
+			Assert.Equal(new DateTime(2010, 7, 4).ToShortDateString(), read.DueDate);
 			Assert.Equal(Resource1.ErrMsg19, Assert.ThrowsAny<Exception>(() => issue.StartDate = "not a date").Message);
 			Assert.Equal(Resource1.ErrMsg20, Assert.ThrowsAny<Exception>(() => issue.DueDate = "not a date").Message);
 		}
