@@ -846,6 +846,8 @@ namespace TELTATIX.Redmine
 			{
 				if (node.Name == "relations")
 				{
+					// The answer's list replaces the one held, so a second read adds nothing twice.
+					relations.Clear();
 					for (XmlNode childNode = node.FirstChild; childNode != null; childNode = childNode.NextSibling)
 					{
 						Relation relation = new Relation();
@@ -855,6 +857,7 @@ namespace TELTATIX.Redmine
 				}
 				else if (node.Name == "attachments")
 				{
+					attachments.Clear();
 					for (XmlNode childNode = node.FirstChild; childNode != null; childNode = childNode.NextSibling)
 					{
 						Attachment attach = new Attachment();
@@ -962,6 +965,8 @@ namespace TELTATIX.Redmine
 			XmlDocument xmldocResponse = Redmine.GetXMLData( "issues.xml", "POST", xmldoc );
 			// Parsing the response fills in the server-assigned ID and resets both change lists.
 			Parse(xmldocResponse);
+			// A sent attachment's token is spent, so a later Update must not send it again.
+			attachments.ForEach(delegate( Attachment v ) { v.data = null; });
 		}
 
 		/// <summary>
@@ -985,6 +990,9 @@ namespace TELTATIX.Redmine
 
 			// attachmentsの上書き保存の場合は、いったん削除する
 			this.RemoveOverwriteAttachment();
+			// Dropped only now, because RemoveOverwriteAttachment finds the overwritten ones by
+			// their data.
+			attachments.ForEach(delegate( Attachment v ) { v.data = null; });
 		}
 
 		/// <summary>

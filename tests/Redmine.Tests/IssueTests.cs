@@ -136,6 +136,8 @@ namespace TELTATIX.Redmine.Tests
 			Assert.Equal(second.ID, relation.IssueToID);
 			Assert.Equal("precedes", relation.RelationType);
 			Assert.Equal("2", relation.Delay);
+			read.Get(first.ID);
+			Assert.Single(read.GetRelations());
 		}
 
 		[Fact]
@@ -153,6 +155,28 @@ namespace TELTATIX.Redmine.Tests
 			Issue read = new Issue(created.ID);
 			Assert.Equal("Resolved", read.Status);
 			Assert.Equal("changed by the other", read.Description);
+		}
+
+		[Fact]
+		public void Update_AfterSavingAnAttachmentSendsItNoMore()
+		{
+			Server.Connect();
+			Issue issue = new Issue();
+			issue.Subject = "Attachment sent once";
+			Attachment attachment = new Attachment();
+			attachment.Filename = "once.txt";
+			attachment.data = Encoding.UTF8.GetBytes("sent once");
+			issue.GetAttachments().Add(attachment);
+			issue.Create();
+			issue.Status = "Resolved";
+			issue.Update();
+			issue.Subject = "Attachment still sent once";
+			issue.Update();
+
+			Issue read = new Issue(issue.ID);
+			Assert.Equal("Resolved", read.Status);
+			Assert.Equal("Attachment still sent once", read.Subject);
+			Assert.Single(read.GetAttachments());
 		}
 
 		[Fact]
@@ -215,7 +239,9 @@ namespace TELTATIX.Redmine.Tests
 			issue.GetAttachments().Add(attachment);
 			issue.Create();
 
-			Assert.Single(new Issue(issue.ID).GetAttachments()).Delete();
+			Issue read = new Issue(issue.ID);
+			read.Get(issue.ID);
+			Assert.Single(read.GetAttachments()).Delete();
 			Assert.Empty(new Issue(issue.ID).GetAttachments());
 		}
 	}
