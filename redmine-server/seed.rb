@@ -12,8 +12,16 @@ project.trackers = Tracker.all
 project.save!
 project.issue_categories.find_or_create_by!(name: 'Backend')
 project.versions.find_or_create_by!(name: '1.0')
-unless Member.exists?(project_id: project.id, user_id: admin.id)
-  Member.create!(project: project, principal: admin, roles: [Role.givable.first])
+# Admin, a group, and more members than the server's page of 25.
+principals = [admin, Group.find_by_lastname('Reviewers') || Group.create!(lastname: 'Reviewers')]
+(1..25).each do |i|
+  principals << (User.find_by_login("member#{i}") ||
+                 User.create!(login: "member#{i}", firstname: 'Member', lastname: i.to_s, mail: "member#{i}@example.com"))
+end
+principals.each do |principal|
+  unless Member.exists?(project_id: project.id, user_id: principal.id)
+    Member.create!(project: project, principal: principal, roles: [Role.givable.first])
+  end
 end
 
 IssueCustomField.find_or_create_by!(name: 'Severity') do |field|

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Web;
 using System.Xml;
 
 namespace TELTATIX.Redmine
@@ -158,7 +159,7 @@ namespace TELTATIX.Redmine
 
 			// The response holds the token that the uploads list needs. A non-empty token
 			// also makes later Upload calls return at once.
-			XmlNode nodeToken = Redmine.GetXMLData( string.Format("/uploads.xml?filename={0}", Filename), "POST", data );
+			XmlNode nodeToken = Redmine.GetXMLData( string.Format("/uploads.xml?filename={0}", HttpUtility.UrlEncode(Filename)), "POST", data );
 			nodeToken = nodeToken.SelectSingleNode("upload/token");
 
 			token = nodeToken.InnerText;

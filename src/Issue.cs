@@ -829,6 +829,9 @@ namespace TELTATIX.Redmine
 			// Relations and attachments are requested through include so Parse can fill those
 			// lists.
 			XmlDocument xmldoc = Redmine.GetXMLData( string.Format("/issues/{0}?format=xml&include=relations,attachments", id), "GET", (XmlDocument)null );
+			// A field the answer leaves out, such as a parent removed since, must not keep its old value.
+			attribute.Clear();
+			importedCustomFields.Clear();
 			Parse(xmldoc);
 		}
 

@@ -895,14 +895,22 @@ namespace TELTATIX.Redmine
 
         /// <summary>
         /// Reads ID and name from attributes of a child tag, as in membership entries where they
-        /// sit on the user tag.
+        /// sit on the user tag. The list is read 100 a page, up to the total_count the server gives.
         /// </summary>
         private static void GetEnumIDs(string uri, string xmlnodestring, string tagstring, ref Hashtable map)
         {
             XmlDocument doc = null;
+            List<XmlNode> xl = new List<XmlNode>();
             try
             {
-                doc = GetXMLData(uri);
+                do
+                {
+                    doc = GetXMLData(string.Format("{0}?limit=100&offset={1}", uri, xl.Count));
+                    foreach (XmlNode n in doc.SelectNodes(xmlnodestring))
+                    {
+                        xl.Add(n);
+                    }
+                } while (xl.Count < int.Parse(doc.DocumentElement.GetAttribute("total_count")));
             }
             catch
             {
@@ -911,11 +919,15 @@ namespace TELTATIX.Redmine
 
             map = new Hashtable();
 
-            XmlNodeList xl = doc.SelectNodes(xmlnodestring);
             for (int i = 0; i < xl.Count; i++)
             {
-                XmlNode node = xl.Item(i);
+                XmlNode node = xl[i];
                 XmlNode nodeValue = node.SelectSingleNode(tagstring);
+                // A group's membership has a group tag in place of the user tag.
+                if (nodeValue == null)
+                {
+                    continue;
+                }
                 XmlNode nodeid = nodeValue.Attributes.GetNamedItem("id");
                 XmlNode nodename = nodeValue.Attributes.GetNamedItem("name");
                 map[nodename.Value] = nodeid.Value;

@@ -34,6 +34,10 @@ namespace TELTATIX.Redmine.Tests
 			attachment.ContentType = "text/plain";
 			attachment.data = Encoding.UTF8.GetBytes("attached");
 			issue.GetAttachments().Add(attachment);
+			Attachment image = new Attachment();
+			image.Filename = "Q&A.png";
+			image.data = Encoding.UTF8.GetBytes("not really a picture");
+			issue.GetAttachments().Add(image);
 			issue.Create();
 
 			Assert.NotEqual(0, issue.ID);
@@ -52,9 +56,13 @@ namespace TELTATIX.Redmine.Tests
 			Assert.Equal(parent.ID, read.ParentID);
 			Assert.Equal("High", read.GetCustomFieldValue("Severity"));
 			Assert.Equal("free text", read.GetCustomFieldValue("Note"));
-			Attachment readAttachment = Assert.Single(read.GetAttachments());
+			Assert.Equal(2, read.GetAttachments().Count);
+			Attachment readAttachment = read.GetAttachments()[0];
 			Assert.Equal("note.txt", readAttachment.Filename);
 			Assert.Equal("text/plain", readAttachment.ContentType);
+			// The server tells the type from the name that comes with the upload.
+			Assert.Equal("Q&A.png", read.GetAttachments()[1].Filename);
+			Assert.Equal("image/png", read.GetAttachments()[1].ContentType);
 		}
 
 		[Fact]
@@ -80,6 +88,18 @@ namespace TELTATIX.Redmine.Tests
 			Issue read = new Issue(issue.ID);
 			Assert.Equal("Demo", read.Project);
 			Assert.Equal("Support", read.Tracker);
+		}
+
+		[Fact]
+		public void Create_FindsTheAssigneeOnEveryPageOfTheMembers()
+		{
+			// Demo's members are admin, a group and 25 users, more than the server's page of 25.
+			Server.Connect();
+			Issue issue = new Issue();
+			issue.Subject = "Assigned to the last member";
+			issue.Assignee = "Member 25";
+			issue.Create();
+			Assert.Equal("Member 25", new Issue(issue.ID).Assignee);
 		}
 
 		[Fact]
@@ -200,11 +220,15 @@ namespace TELTATIX.Redmine.Tests
 			child.Subject = "Child";
 			child.ParentID = parent.ID;
 			child.Create();
-			Assert.Equal(parent.ID, new Issue(child.ID).ParentID);
+			Issue read = new Issue(child.ID);
+			Assert.Equal(parent.ID, read.ParentID);
 
 			child.ParentID = 0;
 			child.Update();
 			Assert.Equal(0, new Issue(child.ID).ParentID);
+			// A second read drops the parent that the answer no longer has.
+			read.Get(child.ID);
+			Assert.Equal(0, read.ParentID);
 		}
 
 		[Fact]
